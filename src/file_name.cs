@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO.Ports;
 using System.IO;
 using System.Net.Http;
@@ -160,7 +161,7 @@ namespace DeviceUpdater
                 httpClientHandler.UseProxy = false;
                 using (var client = new HttpClient(httpClientHandler))
                 {
-                    var url = "http://203.0.113.10/fw/content.html";
+                    var url = ConfigurationManager.AppSettings["FirmwareServer"] + "content.html";
                     HttpResponseMessage response = await client.GetAsync(url);
                     var responseString = await response.Content.ReadAsStringAsync();
                     dynamic temp1 = JsonConvert.DeserializeObject(responseString);
@@ -169,7 +170,7 @@ namespace DeviceUpdater
                         {
                             using (WebClient wc = new WebClient())
                             {
-                                wc.DownloadFile("http://203.0.113.10/fw/" + s, DefaultDir + s);
+                                wc.DownloadFile(ConfigurationManager.AppSettings["FirmwareServer"] + s, DefaultDir + s);
                             }
                         }
                         catch (Exception ee)
@@ -290,7 +291,7 @@ namespace DeviceUpdater
                 httpClientHandler.UseProxy = false;
                 using (var client = new HttpClient(httpClientHandler))
                 {
-                    var url = "http://203.0.113.10/fw/versions.html";
+                    var url = ConfigurationManager.AppSettings["FirmwareServer"] + "versions.html";
                     HttpResponseMessage response = await client.GetAsync(url);
                     var responseString = await response.Content.ReadAsStringAsync();
                     versions = JsonConvert.DeserializeObject<Versions>(responseString);
