@@ -369,7 +369,7 @@ namespace DeviceUpdater
                 textLine1.Text = "Flashing device, please wait.";
                 if (SelectedDevice.SelectedItem == "GRID DDU5 Dashboard Display Unit")
                 {
-                    if (_dduRecoveryMode)
+                    if (_dduRecoveryMode && versions != null)
                     {
                         _newVersion = versions.version[0].version.ToString("0.00").Replace(',','.');
                     }
@@ -378,7 +378,7 @@ namespace DeviceUpdater
 
                 if (SelectedDevice.SelectedItem == "Porsche 911 GT3 Cup Dashboard Display Unit")
                 {
-                    if (_dduRecoveryMode)
+                    if (_dduRecoveryMode && versions != null)
                     {
                         _newVersion = versions.version[1].version.ToString("0.00").Replace(',', '.');
                     }
@@ -425,7 +425,7 @@ namespace DeviceUpdater
 
         private void SelectedDevice_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (!_dduRecoveryMode)
+            if (!_dduRecoveryMode && versions != null)
             {
                 SelectedComport.Items.Clear();
                 SelectedComport.Items.Add("Select Comport");
@@ -636,7 +636,15 @@ namespace DeviceUpdater
                 string target = flashDriveName + device + "." + version + ".hex";
                 textLine3.Text = "Start copying firmware file.";
                 Console.WriteLine("start copy");
-                System.IO.File.Copy(source, target, true);
+                try
+                {
+                    System.IO.File.Copy(source, target, true);
+                }
+                catch (Exception e)
+                {
+                    // a firmware file that failed to download: the drive stays, so this ends as a failed flash
+                    Console.WriteLine("copy error: " + e.Message);
+                }
             }
 
             await Task.Delay(2000);
@@ -645,7 +653,7 @@ namespace DeviceUpdater
             {
                 if (drive.DriveType.ToString() == "Removable")
                 {
-                    if (drive.VolumeLabel == "AlnoNor")
+                    if (drive.IsReady == true && drive.VolumeLabel == "AlnoNor")
                     {
                         flashDriveFound = true;
                         flashDriveName = drive.Name;

@@ -80,13 +80,40 @@ namespace DeviceUpdater.Tests
         }
 
         [Fact]
-        public async Task APortThatDoesNotExistGivesNoVersion()
+        public async Task CommandsGoThroughTheOpenPortAndGetOnlyTheirOwnAnswer()
+        {
+            using (var device = new DeviceStandIn(Port, "1.15"))
+            {
+                var ddu = new Serial();
+                ddu.openSerial(Port, 2);
+                Assert.Equal("1.15", await ddu.sendString("\x03"));
+                ddu.SendData("\x07");
+                Assert.True(device.WaitFor("reset"));
+                ddu.closeSerial(2);
+
+                var pic = new Serial();
+                pic.openSerial(Port, 1);
+                Assert.Equal("1.15", await pic.sendString("\x03"));
+                Assert.Equal("", await pic.sendString("\x07"));
+                pic.closeSerial(1);
+            }
+        }
+
+        [Fact]
+        public async Task APortThatDoesNotExistOrGoesAwayGivesNoVersion()
         {
             var ddu10 = new DDU10("/dev/ttyACM99");
             var pic = new PICDevice("/dev/ttyACM99");
             await Task.Delay(500);
             Assert.True(string.IsNullOrEmpty(ddu10.currentVersion));
             Assert.True(string.IsNullOrEmpty(pic.currentVersion));
+
+            var unplugged = new Serial();
+            using (new DeviceStandIn(Port, "1.15"))
+            {
+                unplugged.openSerial(Port, 2);
+            }
+            Assert.Equal("", await unplugged.getVersion());
         }
     }
 

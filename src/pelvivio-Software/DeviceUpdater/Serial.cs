@@ -281,10 +281,12 @@ namespace DeviceUpdater
                     // convert string to a byte array
                     var dataByte = UTF8Encoding.UTF8.GetBytes(command);
 
-                    //send data
-                    serialPort.SendMessage(dataByte);
+                    //send data, forget the previous answer
+                    serialData = "";
+                    sendByte(dataByte);
 
                     await Task.Delay(100);
+                    if (type == 2) serialData = serialPort1.ReadExisting();
 
                     Console.WriteLine("serial datat: " + serialData);
                     return serialData;
@@ -315,7 +317,7 @@ namespace DeviceUpdater
                     byte[] dataByte = UTF8Encoding.UTF8.GetBytes(data);
 
                     //send data
-                    serialPort.SendMessage(dataByte);
+                    sendByte(dataByte);
                 }
                 catch
                 {
@@ -363,7 +365,14 @@ namespace DeviceUpdater
                         Console.WriteLine(e);
 
                         serialPort1.Close();
-                        serialPort1.Open();
+                        try
+                        {
+                            serialPort1.Open();
+                        }
+                        catch (Exception reopenError)
+                        {
+                            Console.WriteLine(reopenError);
+                        }
                     }
                 }
             }
@@ -416,7 +425,14 @@ namespace DeviceUpdater
                         Console.WriteLine(e);
 
                         serialPort1.Close();
-                        serialPort1.Open();
+                        try
+                        {
+                            serialPort1.Open();
+                        }
+                        catch (Exception reopenError)
+                        {
+                            Console.WriteLine(reopenError);
+                        }
                     }
                 }
             }
