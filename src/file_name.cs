@@ -165,7 +165,7 @@ namespace DeviceUpdater
                     HttpResponseMessage response = await client.GetAsync(url);
                     var responseString = await response.Content.ReadAsStringAsync();
                     dynamic temp1 = JsonConvert.DeserializeObject(responseString);
-                    foreach(string s in (IEnumerable)temp1.fw){
+                    foreach(string s in temp1.fw){
                         try
                         {
                             using (WebClient wc = new WebClient())
