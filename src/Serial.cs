@@ -51,8 +51,7 @@ namespace DeviceUpdater
                 {
                     Console.WriteLine("Received message: " + serialPortNumber + " " + BitConverter.ToString(args.Data));
 
-                    string tempString = Encoding.UTF8.GetString(args.Data);
-                    serialData = tempString;
+                    serialData = Encoding.UTF8.GetString(args.Data);
                 });
 
         }
@@ -68,11 +67,9 @@ namespace DeviceUpdater
             // set vid and pid
             devVid = vid;
             devPid = pid;
-            string tempStr = "false";
+            string foundPort = "false";
             // get a list of suitable ports
-            List<string> comList = new List<string>();
-            comList.Any();
-            comList = ComPortNames(vid, pid);
+            List<string> comList = ComPortNames(vid, pid);
 
             // if thre are at least one port, check if one of them is fitting
             if (comList.Count > 0)
@@ -83,13 +80,13 @@ namespace DeviceUpdater
                 {
                     if (comList.Contains(port))
                     {
-                        tempStr = port;
+                        foundPort = port;
                     }
                 }
             }
             else Console.WriteLine("No COM ports found");
 
-            return tempStr;
+            return foundPort;
         }
 
         /// <summary>
@@ -101,15 +98,13 @@ namespace DeviceUpdater
         public string[] lookupSerials(string vid, string pid)
         {
             // init array as empty
-            string[] tempStr = new string[0];
+            string[] foundPorts = new string[0];
 
             // set vid and pid
             devVid = vid;
             devPid = pid;
             // get a list of suitable ports
-            List<string> comList = new List<string>();
-            comList.Any();
-            comList = ComPortNames(vid, pid);
+            List<string> comList = ComPortNames(vid, pid);
 
             // if thre are at least one port, check if one of them is fitting
             if (comList.Count > 0)
@@ -121,14 +116,14 @@ namespace DeviceUpdater
                     // if the port is in the list or target ports, temporarily save it in a list
                     if (comList.Contains(port))
                     {
-                        tempStr = tempStr.Concat(new string[] { port }).ToArray(); ;
+                        foundPorts = foundPorts.Concat(new string[] { port }).ToArray();
                     }
                 }
 
             }
             else Console.WriteLine("No COM ports found");
 
-            return tempStr;
+            return foundPorts;
         }
 
         /// <summary>
@@ -272,7 +267,6 @@ namespace DeviceUpdater
         /// <returns>The data received from the device</returns>
         public async Task<string> sendString(string command)
         {
-            string tempStr;
             // if serial port is found
             if (serialFound)
             {
@@ -299,12 +293,7 @@ namespace DeviceUpdater
                 }
             }
 
-            else
-            {
-                tempStr = "";
-            }
-
-            return tempStr;
+            return "";
         }
 
         public void SendData(string data)
@@ -462,24 +451,22 @@ namespace DeviceUpdater
         private List<string> ComPortNames(string VID, string PID)
         {
             var pattern = String.Format("^VID_{0}.PID_{1}", VID, PID);
-            var _rx = new Regex(pattern, RegexOptions.IgnoreCase);
+            var rx = new Regex(pattern, RegexOptions.IgnoreCase);
             List<string> comports = new List<string>();
-            comports.Clear();
-            RegistryKey rk1 = Registry.LocalMachine;
-            RegistryKey rk2 = rk1.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
-            foreach (String s3 in rk2.GetSubKeyNames())
+            RegistryKey enumKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            foreach (String busName in enumKey.GetSubKeyNames())
             {
-                RegistryKey rk3 = rk2.OpenSubKey(s3);
-                foreach (String s in rk3.GetSubKeyNames())
+                RegistryKey busKey = enumKey.OpenSubKey(busName);
+                foreach (String deviceName in busKey.GetSubKeyNames())
                 {
-                    if (_rx.Match(s).Success)
+                    if (rx.Match(deviceName).Success)
                     {
-                        RegistryKey rk4 = rk3.OpenSubKey(s);
-                        foreach (String s2 in rk4.GetSubKeyNames())
+                        RegistryKey deviceKey = busKey.OpenSubKey(deviceName);
+                        foreach (String instanceName in deviceKey.GetSubKeyNames())
                         {
-                            RegistryKey rk5 = rk4.OpenSubKey(s2);
-                            RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
-                            comports.Add((string)rk6.GetValue("PortName"));
+                            RegistryKey instanceKey = deviceKey.OpenSubKey(instanceName);
+                            RegistryKey parametersKey = instanceKey.OpenSubKey("Device Parameters");
+                            comports.Add((string)parametersKey.GetValue("PortName"));
                         }
                     }
                 }
