@@ -6,8 +6,8 @@ namespace RaceDirector.Classes
 {
     public class Logging
     {
-        private static string UserSettingsFilename = "log.txt";
-        private static string DefaultSettingspath = AppDomain.CurrentDomain.BaseDirectory + "\\Log\\" + UserSettingsFilename;
+        private static string LogFilename = "log.txt";
+        private static string LogFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\Log\\" + LogFilename;
         private string oldLine;
         private bool busy = false;
 
@@ -17,13 +17,13 @@ namespace RaceDirector.Classes
             {
                 System.IO.Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\Log\\");
             }
-            if (System.IO.File.Exists(DefaultSettingspath))
+            if (System.IO.File.Exists(LogFilePath))
             {
-                System.IO.File.Delete(DefaultSettingspath);
+                System.IO.File.Delete(LogFilePath);
             }
             
 
-            using (System.IO.FileStream fs = System.IO.File.Create(DefaultSettingspath))
+            using (System.IO.FileStream fs = System.IO.File.Create(LogFilePath))
             {
                 Byte[] Tekst = new UTF8Encoding(true).GetBytes("Start Device updater Log file\n");
                 fs.Write(Tekst, 0, Tekst.Length);
@@ -42,7 +42,7 @@ namespace RaceDirector.Classes
                 busy = true;
                 try
                 {
-                    using (StreamWriter writer = new StreamWriter(DefaultSettingspath, true))
+                    using (StreamWriter writer = new StreamWriter(LogFilePath, true))
                     {
                         writer.WriteLine(line1);
                         writer.Close();
@@ -63,7 +63,7 @@ namespace RaceDirector.Classes
             Console.WriteLine(line);
             string time = GetTimestamp(DateTime.Now);
             string line1 = time + " - " + line;
-            using (StreamWriter writer = new StreamWriter(DefaultSettingspath, true))
+            using (StreamWriter writer = new StreamWriter(LogFilePath, true))
             {
                 writer.WriteLine(line1);
                 writer.Close();
