@@ -164,8 +164,8 @@ namespace DeviceUpdater
                     var url = ConfigurationManager.AppSettings["FirmwareServer"] + "content.html";
                     HttpResponseMessage response = await client.GetAsync(url);
                     var responseString = await response.Content.ReadAsStringAsync();
-                    dynamic temp1 = JsonConvert.DeserializeObject(responseString);
-                    foreach(string s in temp1.fw){
+                    dynamic content = JsonConvert.DeserializeObject(responseString);
+                    foreach(string s in content.fw){
                         try
                         {
                             using (WebClient wc = new WebClient())
@@ -229,52 +229,52 @@ namespace DeviceUpdater
 
             if (device == "GRID Brows")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
 
             if (device == "GRID MPX Sim Racing Steering Wheel")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
             if (device == "Porsche 911 RSR Sim Racing Steering Wheel")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
             if (device == "Pedal Set XP1 Loadcell")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
             if (device == "Handbrake XB1 Loadcell")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
             if (device == "Push-Pull Rally Shifter")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
             if (device == "Porsche 911 GT3 Cup (991) Button Box Console")
             {
-                PICDevice device1 = new PICDevice(comPort);
+                PICDevice picDevice = new PICDevice(comPort);
                 await Task.Delay(500);
-                return (device1.currentVersion);
+                return (picDevice.currentVersion);
             }
 
             return ("no Connection");
@@ -651,7 +651,7 @@ namespace DeviceUpdater
             flashDriveFound = false;
             foreach (DriveInfo drive in DriveInfo.GetDrives())
             {
-                if (drive.DriveType.ToString() == "Removable")
+                if (drive.DriveType == DriveType.Removable)
                 {
                     if (drive.IsReady == true && drive.VolumeLabel == "AlnoNor")
                     {
